@@ -16,15 +16,15 @@ internal static class SetupTrafficHubInstaller
     {
         Console.OutputEncoding = System.Text.Encoding.UTF8;
         Console.Title = "TrafficHub Setup";
-        string installDir = GetInstallDir(args);
         bool quiet = HasArg(args, "--quiet");
         bool skipDeps = HasArg(args, "--skip-deps");
 
         Header();
-        Info("Install folder: " + installDir);
 
         try
         {
+            string installDir = GetInstallDir(args);
+            Info("Install folder: " + installDir);
             Directory.CreateDirectory(installDir);
             // A GUID in "N" format gives each run its own temp folder, so concurrent or leftover
             // runs do not collide.

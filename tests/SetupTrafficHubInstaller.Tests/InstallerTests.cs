@@ -113,5 +113,9 @@ public class InstallerTests : IDisposable
 
         Assert.Equal(1, run.Code);
         Assert.Contains(run.Output.Split('\n'), line => line.StartsWith("[X] "));
+
+        var empty = Run("", "--dir=", "--quiet");
+        Assert.Equal(1, empty.Code);
+        Assert.Contains(empty.Output.Split('\n'), line => line.StartsWith("[X] "));
     }
 }
